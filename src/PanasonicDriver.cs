@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Reflection;
@@ -57,6 +58,21 @@ public sealed class PanasonicDriver : ABasicVideoDisplay, ITcp, ISerial, IDispos
         ErrorLog.Notice("solvaDor Panasonic 0.2.8: SDK feedback enabled=" + SupportsFeedback +
             "; native media support=" + SupportsMediaServices + ", service count=" +
             AvailableMediaServices.Count().ToString());
+    }
+
+    public void Initialize(IPAddress ipAddress, int port)
+    {
+        Port = port;
+        var transport = new PanasonicTransport();
+        var protocol = new PanasonicProtocol(transport, Id, ipAddress.ToString());
+        transport.Begin = protocol.Start;
+        transport.End = protocol.StopPolling;
+        transport.CustomCommand = protocol.DispatchCustomCommand;
+        protocol.TunerSelected = RaiseTunerSelected;
+        protocol.Hdmi2Selected = RaiseHdmi2Selected;
+        protocol.TunerConfirmed = RefreshTunerConfirmation;
+        protocol.NativeSnapshot = DescribeState;
+        ConfigureDriver(protocol, transport);
     }
 
     int ITcp.Port { get { return Port; } }
