@@ -9,6 +9,7 @@ namespace ObroTro.PanasonicTv.Tests
 
         public TvFixture()
         {
+            // The client's synchronous HTTP calls hold pool threads: queued commands need not wait for the pool to grow.
             System.Threading.ThreadPool.SetMinThreads(8, 8);
             Tv.Start();
         }
