@@ -236,11 +236,11 @@ public sealed class PanasonicClient
         var key = new byte[16];
         for (int i = 0; i < 16; i += 4)
             for (int j = 0; j < 4; j++) key[i + j] = (byte)~challenge[i + 3 - j];
-        var magic = new byte[] { 0x15, 0xC9, 0x5A, 0xC2, 0xB0, 0x8A, 0xA7, 0xEB, 0x4E, 0x22, 0x8F, 0x81, 0x1E, 0x34, 0xD0, 0x4F,
+        var macKeyMask = new byte[] { 0x15, 0xC9, 0x5A, 0xC2, 0xB0, 0x8A, 0xA7, 0xEB, 0x4E, 0x22, 0x8F, 0x81, 0x1E, 0x34, 0xD0, 0x4F,
             0xA5, 0x4B, 0xA7, 0xDC, 0xAC, 0x98, 0x79, 0xFA, 0x8A, 0xCD, 0xA3, 0xFC, 0x24, 0x4F, 0x38, 0x54 };
         var macKey = new byte[32];
         int[] map = { 2, 3, 0, 1 };
-        for (int i = 0; i < 32; i++) macKey[i] = (byte)(magic[i] ^ challenge[(i / 4 * 4 + map[i % 4]) & 15]);
+        for (int i = 0; i < 32; i++) macKey[i] = (byte)(macKeyMask[i] ^ challenge[(i / 4 * 4 + map[i % 4]) & 15]);
         var request = Encrypt("<X_PinCode>" + pin + "</X_PinCode>", key, challenge, macKey);
         var response = Soap("nrc/control_0", Nrc, "X_RequestAuth", "<X_AuthInfo>" + request + "</X_AuthInfo>");
         var result = Decrypt(Field(response, "X_AuthResult"), key, challenge, macKey);

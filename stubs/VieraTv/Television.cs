@@ -15,7 +15,7 @@ namespace VieraTv
 {
     public sealed class Television
     {
-        static readonly byte[] Mask = { 0x15, 0xC9, 0x5A, 0xC2, 0xB0, 0x8A, 0xA7, 0xEB, 0x4E, 0x22, 0x8F, 0x81, 0x1E, 0x34, 0xD0, 0x4F,
+        static readonly byte[] MacKeyMask = { 0x15, 0xC9, 0x5A, 0xC2, 0xB0, 0x8A, 0xA7, 0xEB, 0x4E, 0x22, 0x8F, 0x81, 0x1E, 0x34, 0xD0, 0x4F,
             0xA5, 0x4B, 0xA7, 0xDC, 0xAC, 0x98, 0x79, 0xFA, 0x8A, 0xCD, 0xA3, 0xFC, 0x24, 0x4F, 0x38, 0x54 };
         readonly HttpListener listener = new HttpListener();
         readonly Dictionary<string, byte[]> applications = new Dictionary<string, byte[]>();
@@ -104,7 +104,7 @@ namespace VieraTv
                 for (int j = 0; j < 4; j++) key[i + j] = (byte)~challenge[i + 3 - j];
             var macKey = new byte[32];
             int[] map = { 2, 3, 0, 1 };
-            for (int i = 0; i < 32; i++) macKey[i] = (byte)(Mask[i] ^ challenge[(i / 4 * 4 + map[i % 4]) & 15]);
+            for (int i = 0; i < 32; i++) macKey[i] = (byte)(MacKeyMask[i] ^ challenge[(i / 4 * 4 + map[i % 4]) & 15]);
             if (PanasonicClient.Field(PanasonicClient.Decrypt(info, key, challenge, macKey), "X_PinCode") != Pin)
                 throw new InvalidOperationException("Wrong PIN");
             var id = Guid.NewGuid().ToString("N");
