@@ -203,7 +203,7 @@ public sealed class PanasonicClient
         string sessionId = Field(Decrypt(Field(session, "X_EncResult"), key, iv, macKey), "X_SessionId");
         if (string.IsNullOrEmpty(sessionId)) throw new InvalidOperationException("Session not accepted");
         var command = "<X_SessionId>" + Escape(sessionId) + "</X_SessionId><X_SequenceNumber>00000002</X_SequenceNumber><X_OriginalCommand><u:" +
-            action + " xmlns:u=\"urn:panasonic-com:service:p00NetworkControl:1\">" + arguments + "</u:" + action + "></X_OriginalCommand>";
+            action + " xmlns:u=\"" + Nrc + "\">" + arguments + "</u:" + action + "></X_OriginalCommand>";
         session = Soap("nrc/control_0", Nrc, "X_EncryptedCommand",
             initialArguments + "<X_EncInfo>" + Encrypt(command, key, iv, macKey) + "</X_EncInfo>");
         XElement result = Decrypt(Field(session, "X_EncResult"), key, iv, macKey);
